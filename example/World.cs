@@ -105,18 +105,22 @@ namespace BiomeMusic.Example
                 for (int i = 0; i < 5; i++)
                     Put("wood_wall", new Vector3((i - 2) * 0.4f, 0f, 0.5f), new Vector3(0.4f, 2f, 0.2f)).AddComponent<WearNTear>();
             else if (place.StartsWith("boss="))
-            {
-                string prefab = place.Substring(5);
-                Character boss = Put(prefab + "(Clone)", new Vector3(50f, 0f, 0f), new Vector3(2f, 3f, 2f)).AddComponent<Character>();
-                boss.m_boss = true;
-                boss.m_bossEvent = prefab.ToLowerInvariant();
-            }
+                Boss(place.Substring(5), 50f);
             else if (place == "mine")
             {
                 player.m_weapon = new ItemDrop.ItemData();
                 player.m_weapon.m_shared.m_skillType = Skills.SkillType.Pickaxes;
                 player.m_inAttack = true;
             }
+        }
+
+        // A living boss of that prefab name, that far from the player.
+        public Character Boss(string prefab, float distance)
+        {
+            Character boss = Put(prefab + "(Clone)", new Vector3(distance, 0f, 0f), new Vector3(2f, 3f, 2f)).AddComponent<Character>();
+            boss.m_boss = true;
+            boss.m_bossEvent = prefab.ToLowerInvariant();
+            return boss;
         }
 
         public GameObject Put(string name, Vector3 position, Vector3 size)

@@ -284,21 +284,14 @@ namespace BiomeMusic.Tests
             world.Run(30f);
             Assert.Equal("meadows", Playing);
 
-            Character dead = Boss(50f);
+            Character dead = world.Boss("Eikthyr", 50f);
             dead.m_dead = true;
-            Boss(200f);
+            world.Boss("Eikthyr", 200f);
             world.Run(8f);
             Assert.Equal("meadows", Playing);
-            Boss(100f);
+            world.Boss("Eikthyr", 100f);
             world.Run(8f);
             Assert.Equal("eikthyr", Playing);
-        }
-
-        Character Boss(float distance)
-        {
-            Character boss = world.Put("Eikthyr(Clone)", new Vector3(distance, 0f, 0f), new Vector3(2f, 3f, 2f)).AddComponent<Character>();
-            boss.m_boss = true;
-            return boss;
         }
 
         [Fact]
