@@ -346,8 +346,9 @@ namespace BiomeMusic
             bool inShelter = player.InShelter();
             bool nearFire  = IsNearFireplace(player);
             // Both conditions are needed: being sheltered without a burning fire, or beside a fire
-            // in the open, does not count as home.
-            if (inShelter && nearFire) { _lastShelterTime = Time.time; return "home"; }
+            // in the open, does not count as home. Like mining and approaching, home applies only
+            // when its pool holds tracks.
+            if (HasClips("home") && inShelter && nearFire) { _lastShelterTime = Time.time; return "home"; }
 
             // Grace period: lingers briefly after last shelter touch (walking between trees/posts)
             if ((Time.time - _lastShelterTime) < cfgHomeGrace.Value) return "home";
