@@ -270,7 +270,7 @@ namespace BiomeMusic
                         reference += level; measured++;
                     }
             float originalLoudness = measured > 0 ? reference / measured
-                : -12.9f;
+                : TrackLevels.BiomeMedian;
 
             // The quietest custom track in the zone sets how far the playlist may be raised.
             float peak = originalLoudness;
