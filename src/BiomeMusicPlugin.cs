@@ -66,8 +66,8 @@ namespace BiomeMusic
             = new Dictionary<(string, string), Queue<AudioClip>>();
 
         // Measured loudness (LUFS) of custom tracks recognised by their file hash.
-        private readonly System.Collections.Generic.Dictionary<AudioClip, float> customLoudness
-            = new System.Collections.Generic.Dictionary<AudioClip, float>();
+        private readonly Dictionary<AudioClip, float> customLoudness
+            = new Dictionary<AudioClip, float>();
         private float playbackGain = 1f;
         private float maximumPlaylistGain = 1f;
 
@@ -315,7 +315,7 @@ namespace BiomeMusic
                 {
                     // The integer overload excludes the maximum, so i + 1 lets element i stay in
                     // place.
-                    int j = UnityEngine.Random.Range(0, i + 1);
+                    int j = Random.Range(0, i + 1);
                     AudioClip t = pool[i]; pool[i] = pool[j]; pool[j] = t;
                 }
                 _queues[zone] = new Queue<AudioClip>(pool);
@@ -522,12 +522,11 @@ namespace BiomeMusic
                 if (Directory.Exists(bossRoot))
                     foreach (string sub in Directory.GetDirectories(bossRoot))
                     {
-                        string biome = sub;
-                        string key = BossZone(Path.GetFileName(biome));
+                        string key = BossZone(Path.GetFileName(sub));
                         if (!clips.ContainsKey(key)) clips[key] = new List<AudioClip>();
-                        foreach (string f in Directory.GetFiles(biome, "*.ogg"))
+                        foreach (string f in Directory.GetFiles(sub, "*.ogg"))
                             yield return StartCoroutine(LoadClip(f, clips[key], AudioType.OGGVORBIS));
-                        foreach (string f in Directory.GetFiles(biome, "*.wav"))
+                        foreach (string f in Directory.GetFiles(sub, "*.wav"))
                             yield return StartCoroutine(LoadClip(f, clips[key], AudioType.WAV));
                     }
 
@@ -583,7 +582,7 @@ namespace BiomeMusic
 
         // Escapes the characters a file URL would otherwise misread; % goes first so the
         // escapes added for + and # are not encoded twice.
-        static string FileUrl (string path) =>
+        static string FileUrl(string path) =>
             "file://" + path.Replace("%", "%25").Replace("+", "%2B").Replace("#", "%23");
 
         IEnumerator LoadClip(string path, List<AudioClip> target, AudioType type)
@@ -723,7 +722,6 @@ namespace BiomeMusic
                 // Zone changes are not checked until the fade-in completes, because the loop waits
                 // on it here.
                 yield return StartCoroutine(FadeIn());
-                continue;
             }
         }
     }
