@@ -28,7 +28,7 @@ namespace BiomeMusic
         private ConfigEntry<bool> cfgMiningMusic;
         private ConfigEntry<float> cfgMiningLinger;
 
-        // Boss folder name → RandEventSystem boss event name
+        // Boss folder name → lowercased boss object name
         private static readonly Dictionary<string, string> BossFolders =
             new Dictionary<string, string>
             {
@@ -273,14 +273,14 @@ namespace BiomeMusic
                 : TrackLevels.BiomeMedian;
 
             // The quietest custom track in the zone sets how far the playlist may be raised.
-            float peak = originalLoudness;
+            float quietest = originalLoudness;
             if (clips.TryGetValue(zone, out var zoneClips))
                 foreach (AudioClip a in zoneClips)
-                    if (customLoudness.TryGetValue(a, out float l)) peak = Mathf.Min(peak, l);
-            // peak starts at the reference and only goes down, so this is never below the cue
+                    if (customLoudness.TryGetValue(a, out float l)) quietest = Mathf.Min(quietest, l);
+            // quietest starts at the reference and only goes down, so this is never below the cue
             // gain. With a reference of -12.9 LUFS and a quietest track of -18.9, it is cue gain ×
             // 10^(6/20) ≈ 2.0.
-            maximumPlaylistGain = originalCueGain * Mathf.Pow(10f, (originalLoudness - peak) / 20f);
+            maximumPlaylistGain = originalCueGain * Mathf.Pow(10f, (originalLoudness - quietest) / 20f);
 
             // Vanilla clips and files with no known hash get only the cue gain, which the playlist
             // maximum never falls below.
@@ -295,15 +295,15 @@ namespace BiomeMusic
         // Shuffle-without-repeat playlist. Deliberately local rather than
         // MusicMan.GetRandomClip, which makes no such guarantee, and local rather than stored
         // on the clips, which are shared assets.
-        AudioClip NextClip((string zone, string vanilla) zone)
+        AudioClip NextClip((string zone, string vanilla) playlist)
         {
             // Queues are per zone and cue pair, so a different vanilla cue starts its own shuffle.
             // Each track plays once per cycle before a reshuffle.
-            if (!_queues.TryGetValue(zone, out var queue) || queue.Count == 0)
+            if (!_queues.TryGetValue(playlist, out var queue) || queue.Count == 0)
             {
-                List<AudioClip> pool = clips.TryGetValue(zone.zone, out var local)
+                List<AudioClip> pool = clips.TryGetValue(playlist.zone, out var local)
                     ? new List<AudioClip>(local) : new List<AudioClip>();
-                MusicMan.NamedMusic vanilla = FindCue(zone.vanilla);
+                MusicMan.NamedMusic vanilla = FindCue(playlist.vanilla);
                 if (vanilla?.m_clips != null)
                     foreach (AudioClip a in vanilla.m_clips)
                         if (a != null && !pool.Contains(a)) pool.Add(a);
@@ -318,10 +318,10 @@ namespace BiomeMusic
                     int j = Random.Range(0, i + 1);
                     AudioClip t = pool[i]; pool[i] = pool[j]; pool[j] = t;
                 }
-                _queues[zone] = new Queue<AudioClip>(pool);
-                Log.LogInfo($"[BiomeMusic] [{zone}] reshuffled ({pool.Count} tracks)");
+                _queues[playlist] = new Queue<AudioClip>(pool);
+                Log.LogInfo($"[BiomeMusic] [{playlist}] reshuffled ({pool.Count} tracks)");
             }
-            return _queues[zone].Dequeue();
+            return _queues[playlist].Dequeue();
         }
 
         IEnumerator FadeOutAndStop()
@@ -394,17 +394,17 @@ namespace BiomeMusic
             if (boss != null)
             {
                 // Unity appends "(Clone)" to instantiated objects; it is removed before mapping.
-                string clone = boss.gameObject.name.Replace("(Clone)", "").Trim();
-                string boss_zone = BossZone(clone);
+                string prefab = boss.gameObject.name.Replace("(Clone)", "").Trim();
+                string bossZone = BossZone(prefab);
                 // A missing per-boss folder falls back to the generic boss playlist.
-                string zone = HasClips(boss_zone) ? boss_zone : "boss";
-                var ev = mix && RandEventSystem.instance != null
+                string zone = HasClips(bossZone) ? bossZone : "boss";
+                var eventMusic = mix && RandEventSystem.instance != null
                     ? RandEventSystem.instance.m_events.Find(
                         (RandomEvent e) => e.m_name == boss.m_bossEvent)?.m_forceMusic
                     : null;
                 // With neither boss tracks nor event music, boss proximity is ignored and the
                 // biome decides.
-                if (HasClips(zone) || !string.IsNullOrEmpty(ev)) return (zone, ev);
+                if (HasClips(zone) || !string.IsNullOrEmpty(eventMusic)) return (zone, eventMusic);
             }
             string biome = GetBiomeKey(player);
             // Without the mix, the vanilla part is always null, so playlists differ only by zone.
@@ -687,12 +687,12 @@ namespace BiomeMusic
                 AudioClip next;
                 float startTime = 0f;
 
-                if (_saved.TryGetValue(target, out var data) &&
-                    data.clip != null &&
-                    data.clip.length - data.time > 10f)
+                if (_saved.TryGetValue(target, out var saved) &&
+                    saved.clip != null &&
+                    saved.clip.length - saved.time > 10f)
                 {
-                    next = data.clip;
-                    startTime = data.time;
+                    next = saved.clip;
+                    startTime = saved.time;
                     _saved.Remove(target);
                     Log.LogInfo($"[BiomeMusic] ↩ Resume [{target}] {next.name} from {startTime:F0}s");
                 }
